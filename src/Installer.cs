@@ -34,10 +34,10 @@ namespace VelteRo
         }
 
         /// <summary>
-        /// Full path with exactly one trailing backslash, so prefix tests compare whole folder
+        /// Full path with exactly one trailing separator, so prefix tests compare whole folder
         /// names: "C:\Game\" is not a prefix of "C:\Game2\".
         /// </summary>
-        static string Norm(string p) { return Path.GetFullPath(p).TrimEnd('\\') + "\\"; }
+        static string Norm(string p) { return Path.GetFullPath(p).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar; }
 
         /// <summary>Что можно, а что нельзя. null = ОК.</summary>
         public static string Validate(string src, string dst)
@@ -117,7 +117,8 @@ namespace VelteRo
 
         static bool Same(FileInfo a, FileInfo b)
         {
-            return b.Exists && a.Length == b.Length && a.LastWriteTimeUtc == b.LastWriteTimeUtc;
+            // Under Mono a copy's write time is set to the microsecond only (10 ticks).
+            return b.Exists && a.Length == b.Length && Math.Abs((a.LastWriteTimeUtc - b.LastWriteTimeUtc).Ticks) < 10;
         }
 
         static string Gb(long n) { return (n / 1073741824.0).ToString("0.0", Invariant) + " ГБ"; }

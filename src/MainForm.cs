@@ -805,7 +805,7 @@ internal class MainForm : Form {
                 Work(false, false);
             } catch (OperationCanceledException) {
             } catch (Exception e) { Error(e.Message); }
-            finally { SetBusy(false); }
+            finally { pausing = false; SetBusy(false); }
         }) { IsBackground = true }.Start();
     }
 
