@@ -17,7 +17,7 @@ namespace VelteRo
         /// <summary>Убирает «.old», оставшийся после замены exe.</summary>
         public static void CleanupOld()
         {
-            try { if (File.Exists(ExePath + ".old")) File.Delete(ExePath + ".old"); } catch (Exception) { }
+            try { File.Delete(ExePath + ".old"); } catch (Exception) { }
         }
 
         public static bool GameRunning() { return Process.GetProcessesByName("Nurien").Length > 0; }
