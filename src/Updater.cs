@@ -92,7 +92,7 @@ namespace VelteRo
                     : SafeFull(GameDir, part[0].Path) + (part[0].CSize > 0 ? ".gz" : "") + ".veltero-new";
                 Directory.CreateDirectory(Path.GetDirectoryName(tmp));
                 Get(blob, tmp, () => part.Where(f => !Place(f, tmp, packed)).Select(f => f.Path).FirstOrDefault());
-                if (File.Exists(tmp)) File.Delete(tmp);
+                File.Delete(tmp);
             }
 
             foreach (string d in m.Delete)
@@ -103,7 +103,6 @@ namespace VelteRo
             }
             Directory.CreateDirectory(Path.Combine(GameDir, ".veltero"));
             File.WriteAllText(VersionFile(GameDir), m.Version ?? "");
-            Progress(null, 1);
             return todo.Count;
         }
 
@@ -129,7 +128,7 @@ namespace VelteRo
                 Interlocked.Increment(ref StatPeerDown);
                 Peers.Remove(peer);
                 dropped.Add(peer);
-                if (File.Exists(tmp)) File.Delete(tmp);
+                File.Delete(tmp);
             }
             try { Api.Download("/api/blob/" + blob, tmp, Count, Cancelled); }
             catch (ApiException) { Interlocked.Increment(ref StatServerDown); throw; }
