@@ -94,8 +94,8 @@ namespace VelteRo
                 {
                     // Relative path under src, e.g. "C:\Game\" and "C:\Game\Binaries\a.dll" give
                     // "Binaries\a.dll"; trimming first keeps the cut correct whether or not src
-                    // ends with a backslash.
-                    string rel = full.Substring(src.TrimEnd('\\').Length + 1);
+                    // ends with a separator.
+                    string rel = full.Substring(src.TrimEnd(Path.DirectorySeparatorChar).Length + 1);
                     if (!Skip(rel)) files.Add(rel);
                 }
             }

@@ -35,7 +35,7 @@ namespace VelteRo.Tests
             Assert.Contains("CurrentLanguage=INT\r\n", File.ReadAllText(In("copy/NurienGame/Config/NurienUserConfig.ini")));
             Assert.False(File.Exists(In("copy/NurienGame/Logs/Launch.log")));
             Assert.False(File.Exists(In("copy/Binaries/Nurien.bak")));
-            Assert.Contains("COPIED 0", Cli(0, "install", In("src"), In("copy")));
+            Assert.Contains("COPIED 0", Cli(0, "install", In("src") + Path.DirectorySeparatorChar, In("copy")));
         }
 
         [Fact]
