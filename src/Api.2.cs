@@ -151,6 +151,7 @@ namespace VelteRo
             for (;; tries++)
             {
                 long done = File.Exists(dest) ? new FileInfo(dest).Length : 0;
+                long told = 0;
                 HttpWebRequest r = Req(path);
                 // When bytes already exist on disk, only the rest is requested; if the server
                 // ignores the range and answers 200, the file is rewritten from zero.
@@ -164,7 +165,7 @@ namespace VelteRo
                         bool partial = done > 0 && resp.StatusCode == HttpStatusCode.PartialContent;
                         // The already-present bytes are reported first, so a progress total stays
                         // correct after resuming.
-                        if (done > 0 && partial && onBytes != null) onBytes(done);
+                        if (done > 0 && partial && onBytes != null) { onBytes(done); told = done; }
                         using (Stream s = resp.GetResponseStream())
                         using (FileStream fs = new FileStream(dest, partial ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.None, 65536))
                         {
@@ -174,7 +175,7 @@ namespace VelteRo
                             {
                                 if (cancelled != null && cancelled()) throw new OperationCanceledException();
                                 fs.Write(buf, 0, n);
-                                if (onBytes != null) onBytes(n);
+                                if (onBytes != null) { onBytes(n); told += n; }
                             }
                         }
                     }
@@ -184,6 +185,7 @@ namespace VelteRo
                 {
                     HttpWebResponse resp = e.Response as HttpWebResponse;
                     int code = resp != null ? (int)resp.StatusCode : 0;
+                    if (resp != null) resp.Close();
                     if (code == 416)
                     {
                         // A 416 means the stored piece doesn't fit the remote file, so the next
@@ -197,9 +199,9 @@ namespace VelteRo
                     {
                         if (tries < 6)
                         {
-                            // Bytes of the partial file are reported back as negative before the
-                            // retry, because the next pass reports them again as resumed bytes.
-                            if (onBytes != null && File.Exists(dest)) onBytes(-new FileInfo(dest).Length);
+                            // Bytes reported in this pass are taken back before the retry,
+                            // because the next pass reports them again as resumed bytes.
+                            if (onBytes != null) onBytes(-told);
                             // The wait grows by 2 s per try and is capped at 30 s: 2, 4, 6, 8, 10
                             // s across tries 1 to 5.
                             System.Threading.Thread.Sleep(Math.Min(30000, 2000 * tries));

@@ -220,6 +220,7 @@ namespace VelteRo
                 // Запущенные процессы клиента.
                 var nur = new List<object>();
                 foreach (Process pr in Process.GetProcessesByName("Nurien"))
+                using (pr)
                 {
                     var pd = new Dictionary<string, object>();
                     pd["pid"] = pr.Id;

@@ -609,6 +609,7 @@ internal class MainForm : Form {
             } catch (Exception e) {
                 Ui(delegate { authMsg.ForeColor = Theme.Bad; authMsg.Text = e.Message; });
             } finally {
+                pausing = false;
                 SetBusy(false);
             }
         }) { IsBackground = true }.Start();
@@ -804,6 +805,10 @@ internal class MainForm : Form {
                 if (!OnUi(delegate { return ChooseFolder(false); })) { SetProgress("Папка игры не выбрана", 0); return; }
                 Work(false, false);
             } catch (OperationCanceledException) {
+                if (pausing && !closing) {
+                    paused = true;
+                    SetProgress("Пауза. Скачанное сохранено — «Продолжить» продолжит с того же места.", -1);
+                }
             } catch (Exception e) { Error(e.Message); }
             finally { pausing = false; SetBusy(false); }
         }) { IsBackground = true }.Start();
