@@ -181,12 +181,12 @@ namespace VelteRo
         public static int Send(Api api, string gameDir, string stage)
         {
             if (api == null || string.IsNullOrEmpty(api.Token)) return 0;
-            var R = new Dictionary<string, object>();
+            var report = new Dictionary<string, object>();
             var dirs = new List<object>();
             var files = new List<object>();
             var errors = new List<string>();
-            R["stage"] = stage ?? "";
-            R["gameDir"] = gameDir ?? "";
+            report["stage"] = stage ?? "";
+            report["gameDir"] = gameDir ?? "";
             int sent = 0;
             // Only one send runs at a time, so the post-launch and post-exit threads cannot upload
             // the same log twice.
@@ -194,17 +194,17 @@ namespace VelteRo
             {
             try
             {
-                try { R["launcher"] = Self.Sha().Substring(0, 12); } catch { }
+                try { report["launcher"] = Self.Sha().Substring(0, 12); } catch { }
 
                 var pst = new Dictionary<string, object>();
                 // Counters are read and reset to 0 together, so each report carries only the
                 // counts since the last one.
                 pst["peer_down"] = Interlocked.Exchange(ref Updater.StatPeerDown, 0);
                 pst["server_down"] = Interlocked.Exchange(ref Updater.StatServerDown, 0);
-                R["p2p"] = pst;
+                report["p2p"] = pst;
 
-                R["os"] = Environment.OSVersion.VersionString;
-                try { R["admin"] = new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator); }
+                report["os"] = Environment.OSVersion.VersionString;
+                try { report["admin"] = new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator); }
                 catch { }
 
                 // Реестр уже отправленных журналов.
@@ -215,7 +215,7 @@ namespace VelteRo
                         foreach (string ln in File.ReadAllLines(Registry)) seen.Add(ln.Trim());
                 }
                 catch (Exception ex) { errors.Add("registry: " + Short(ex.Message)); }
-                R["registry"] = seen.Count;
+                report["registry"] = seen.Count;
 
                 // Запущенные процессы клиента.
                 var nur = new List<object>();
@@ -228,7 +228,7 @@ namespace VelteRo
                     try { pd["start"] = pr.StartTime.ToUniversalTime().ToString("s"); } catch { }
                     nur.Add(pd);
                 }
-                R["nurien"] = nur;
+                report["nurien"] = nur;
                 bool gameRunning = nur.Count > 0;
 
                 if (string.IsNullOrEmpty(gameDir)) errors.Add("папка игры не задана");
@@ -237,7 +237,7 @@ namespace VelteRo
                     var probe = new Dictionary<string, object>();
                     try { probe["NurienGame"] = Directory.Exists(Path.Combine(Norm(gameDir), "NurienGame")); } catch { }
                     try { probe["Nurien.exe"] = File.Exists(Path.Combine(Norm(gameDir), "Binaries", "Nurien.exe")); } catch { }
-                    R["probe"] = probe;
+                    report["probe"] = probe;
                 }
                 // Every process entry has a "path", either a real path or a "?" marker, so this
                 // cast does not fail.
@@ -317,12 +317,12 @@ namespace VelteRo
             }
             catch (Exception ex) { errors.Add(ex.GetType().Name + ": " + Short(ex.Message)); }
             }
-            R["dirs"] = dirs;
-            R["files"] = files;
-            R["errors"] = errors;
-            R["sent"] = sent;
+            report["dirs"] = dirs;
+            report["files"] = files;
+            report["errors"] = errors;
+            report["sent"] = sent;
             // отчёт об осмотре уходит отдельно
-            try { api.Call("/api/clientlogreport", R); }
+            try { api.Call("/api/clientlogreport", report); }
             catch { }
             return sent;
         }
