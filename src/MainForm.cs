@@ -569,12 +569,12 @@ internal class MainForm : Form {
     }
 
     void ShowLoggedIn(string login, string character) {
-        bool in_ = !String.IsNullOrEmpty(login);
-        loginView.Visible = !in_;
-        accountView.Visible = in_;
-        AcceptButton = in_ ? (IButtonControl)playBtn : authBtn;
-        if (in_) { accLogin.Text = login;
-                   accChar.Text = String.IsNullOrEmpty(character) ? "ещё не создан" : character; }
+        bool loggedIn = !String.IsNullOrEmpty(login);
+        loginView.Visible = !loggedIn;
+        accountView.Visible = loggedIn;
+        AcceptButton = loggedIn ? (IButtonControl)playBtn : authBtn;
+        if (loggedIn) { accLogin.Text = login;
+                        accChar.Text = String.IsNullOrEmpty(character) ? "ещё не создан" : character; }
         // Фокус — в ближайшее пустое поле: Enter сразу отправляет форму.
         else if (loginBox.Text.Length == 0) loginBox.Focus(); else passBox.Focus();
     }
@@ -684,12 +684,12 @@ internal class MainForm : Form {
         if (launch && !fullVerify && !chooseNew && !String.IsNullOrEmpty(settings.GameDir) &&
                 File.Exists(Updater.SafeFull(settings.GameDir, "Binaries/Nurien.exe"))) {
             SetProgress("Проверяю версию игры…", 0);
-            string who = null;
-            try { who = J.Str(J.Obj(api.Call("/api/config", null), "release"), "version"); } catch (Exception) { }
+            string latest = null;
+            try { latest = J.Str(J.Obj(api.Call("/api/config", null), "release"), "version"); } catch (Exception) { }
             installed = Updater.InstalledVersion(settings.GameDir);
             // An empty or unreachable server version counts as not current, so the manifest is
             // fetched rather than trusting the local copy.
-            current = !String.IsNullOrEmpty(who) && who == installed;
+            current = !String.IsNullOrEmpty(latest) && latest == installed;
         }
 
         Manifest m = null;
