@@ -40,14 +40,14 @@ namespace VelteRo
             // Exit code 1 means the user declined to uninstall, and 0 means the uninstall was run.
             if (args.Length >= 1 && args[0] == "--uninstall")
             {
-                var s0 = Settings.Load();
-                bool hasGame = !string.IsNullOrEmpty(s0.GameDir);
+                var settings = Settings.Load();
+                bool hasGame = !string.IsNullOrEmpty(settings.GameDir);
                 string ask = "Удалить лаунчер Club VelteRo?"
-                           + (hasGame ? "\n\nПапка игры останется: " + s0.GameDir + "\nЕё можно удалить вручную." : "");
+                           + (hasGame ? "\n\nПапка игры останется: " + settings.GameDir + "\nЕё можно удалить вручную." : "");
                 if (MessageBox.Show(ask, "Club VelteRo", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
                     return 1;
                 // The game folder is passed along, but the prompt tells the user it stays on disk.
-                Installer.Uninstall(s0.GameDir);
+                Installer.Uninstall(settings.GameDir);
                 return 0;
             }
 
@@ -216,11 +216,11 @@ namespace VelteRo
                     // A port that is missing (0) or outside 1024–65535 leaves the default 46610.
                     if (sp >= 1024 && sp <= 65535) s.SeedPort = (int)sp;
                     s.SeedId = J.Str(d, "seedId");
-                    object o3, og;
+                    object om, og;
                     if (d.TryGetValue("seedGameMBps", out og) && og != null)
                         try { s.SeedGameMBps = Math.Max(0, Convert.ToDouble(og, CultureInfo.InvariantCulture)); } catch { }
-                    if (d.TryGetValue("seedMaxMBps", out o3) && o3 != null)
-                        try { s.SeedMaxMBps = Math.Max(0, Convert.ToDouble(o3, CultureInfo.InvariantCulture)); } catch { }
+                    if (d.TryGetValue("seedMaxMBps", out om) && om != null)
+                        try { s.SeedMaxMBps = Math.Max(0, Convert.ToDouble(om, CultureInfo.InvariantCulture)); } catch { }
                     // The cast truncates values above int range.
                     s.SeedRev = (int)J.Long(d, "seedRev");
                 }
