@@ -448,7 +448,7 @@ internal class MainForm : Form {
         // Each named event gets its own listener thread; AutoReset means one Set from another
         // process wakes exactly one wait.
         foreach (Tuple<string, bool> sig in new[] {
-                     Tuple.Create("MelreRen.Play", true), Tuple.Create("MelreRen.Show", false) }) {
+                     Tuple.Create(Program.PlayEvent, true), Tuple.Create(Program.ShowEvent, false) }) {
             string evName = sig.Item1;
             bool play = sig.Item2;
             EventWaitHandle ev = new EventWaitHandle(false, EventResetMode.AutoReset, evName);
