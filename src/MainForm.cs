@@ -725,10 +725,7 @@ internal class MainForm : Form {
             u.Progress = SetProgress;
             u.Cancelled = delegate { return closing || pausing; };           // выход или пауза прекращают работу
             u.Peers = P2P.Fetch(api, settings.SeedId, m.Version);               // мирная раздача между лаунчерами
-            string mv = m.Version;                                             // свежие адреса — по ходу скачивания
-            // The version is copied into a local so the refresh callback always asks for peers of
-            // the version being downloaded.
-            u.RefreshPeers = delegate { return P2P.Fetch(api, settings.SeedId, mv); };
+            u.RefreshPeers = delegate { return P2P.Fetch(api, settings.SeedId, m.Version); };   // свежие адреса — по ходу скачивания
             fetched = u.Run(m, fullVerify);
             // Peer bytes are shown in whole MiB by integer division: 5,000,000 bytes gives 4 MB,
             // and anything under 1,048,576 gives 0 MB.
