@@ -143,7 +143,7 @@ namespace VelteRo
                 var s = new FileInfo(Path.Combine(src, rel));
                 var d = new FileInfo(Path.Combine(dst, rel));
                 // Files with the same size and UTC write time are treated as unchanged; this
-                // relies on line 176 restoring the source time after each copy.
+                // relies on the copy loop below restoring the source time after each copy.
                 if (Same(s, d)) continue;
                 // Existing GameGuard files and user settings in the copy are kept even when they
                 // differ from the original.
